@@ -697,6 +697,7 @@ namespace Pelnenex
             d["autostart"] = App.Autostart;
             d["awake"] = settings.KeepAwake;
             d["update"] = newVersion;
+            d["message"] = bridge.ServerMessage;
             try { home.CoreWebView2.PostWebMessageAsJson(new JavaScriptSerializer().Serialize(d)); }
             catch { }
         }
