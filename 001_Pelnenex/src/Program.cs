@@ -18,9 +18,9 @@ namespace Pelnenex
         [STAThread]
         private static void Main(string[] args)
         {
+            if (args.Contains("--uninstall")) { Installer.Uninstall(); return; }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            if (args.Contains("--uninstall")) { Installer.Uninstall(); return; }
             // Anywhere but its install folder the exe is the installer.
             if (!string.Equals(Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\', '/'),
                     Path.GetFullPath(App.InstallDir).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
