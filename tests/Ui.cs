@@ -32,12 +32,17 @@ namespace Pelnenex.Tests
             return (T)Pump.Invoke(new Func<T>(() => { var f = make(); f.Show(); return f; }));
         }
 
+        /// <summary>Runs on the UI thread, where MainForm runs the Bridge.</summary>
+        public static void Run(Action a) { Pump.Invoke(a); }
+
         public static T Field<T>(object o, string name)
         {
             return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         }
 
         public static T Read<T>(Control c, Func<T> f) { return (T)c.Invoke(f); }
+
+        public static T Read<T>(Func<T> f) { return Read(Pump, f); }
 
         public static void Until(Func<bool> ok, int ms = 60000, Func<string> why = null)
         {
