@@ -52,7 +52,7 @@ namespace Pelnenex.Tests
                 var form = ClickInstall("Tentar de novo");
                 var note = Ui.Field<Label>(form, "note");
                 var auto = Ui.Field<CheckBox>(form, "auto");
-                Assert.StartsWith("Não foi possível gravar os arquivos:", Ui.Read(form, () => note.Text));
+                Ui.Until(() => Ui.Read(form, () => note.Text).StartsWith("Não foi possível gravar os arquivos:"), 10000, () => Ui.Read(form, () => note.Text));
                 Assert.True(Ui.Read(form, () => auto.Enabled));
                 form.Invoke(new Action(form.Close));
             }

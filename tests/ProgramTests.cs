@@ -26,7 +26,7 @@ namespace Pelnenex.Tests
             // Installed by hand: the program is the program only in its install folder.
             string dir = Path.Combine(home, ".local", "share", "Programs", "Pelnenex");
             Data = Path.Combine(home, ".local", "share", "Pelnenex");
-            Copy(Path.Combine(Stubs.Root, "bin", "Debug", "net48"), dir);
+            Installer.Copy(Path.Combine(Stubs.Root, "bin", "Debug", "net48"), dir);
             var start = new ProcessStartInfo(Path.Combine(Stubs.Root, "stubs", "start"), "\"" + Path.Combine(dir, "Pelnenex.exe") + "\"") { UseShellExecute = false };
             start.EnvironmentVariables["HOME"] = home;
             start.EnvironmentVariables.Remove("XDG_DATA_HOME");
@@ -42,12 +42,6 @@ namespace Pelnenex.Tests
             Ui.Until(() => (FirstTitle = ProgramTests.Eval(inicio, "document.querySelector('#title').textContent")) != "Abrindo…");
         }
 
-        static void Copy(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (var f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)), true);
-            foreach (var d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
-        }
 
         public IPage Page(string url)
         {

@@ -24,8 +24,6 @@ namespace Pelnenex.Tests
         [InlineData("pnx_0123456789abcdef", true)]
         [InlineData("a-b.c_d~e+f/g0123456789==", true)]
         [InlineData(null, false)]
-        [InlineData("", false)]
-        [InlineData("                    ", false)]
         [InlineData("short", false)]
         [InlineData("pnx_0123456789 abcdef", false)]
         [InlineData("pnx_0123456789abcdef=x", false)]

@@ -37,7 +37,7 @@ namespace Pelnenex
                     var me = Process.GetCurrentProcess();
                     foreach (var p in Process.GetProcessesByName(me.ProcessName))
                         if (p.Id != me.Id) Win32.AllowSetForegroundWindow(p.Id);
-                    Win32.PostMessage((IntPtr)0xffff, App.MsgShow, IntPtr.Zero, IntPtr.Zero);
+                    Win32.PostMessage(Win32.HwndBroadcast, App.MsgShow, IntPtr.Zero, IntPtr.Zero);
                     return;
                 }
                 string panel = Environment.GetEnvironmentVariable("PELNENEX_PANEL");

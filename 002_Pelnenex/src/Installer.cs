@@ -15,7 +15,6 @@ namespace Pelnenex
     internal static class Installer
     {
         private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Pelnenex";
-        private static readonly IntPtr Broadcast = (IntPtr)0xffff;
 
         private static string Exe { get { return Path.Combine(App.InstallDir, "Pelnenex.exe"); } }
 
@@ -76,7 +75,7 @@ namespace Pelnenex
         /// <summary>Asks a running installed copy to quit and waits, bounded, until it has.</summary>
         private static void QuitRunning()
         {
-            Win32.PostMessage(Broadcast, App.MsgQuit, IntPtr.Zero, IntPtr.Zero);
+            Win32.PostMessage(Win32.HwndBroadcast, App.MsgQuit, IntPtr.Zero, IntPtr.Zero);
             using (var m = new Mutex(false, Program.MutexName))
             {
                 try { if (m.WaitOne(15000)) m.ReleaseMutex(); }
@@ -84,7 +83,7 @@ namespace Pelnenex
             }
         }
 
-        private static void Copy(string from, string to)
+        internal static void Copy(string from, string to)
         {
             Directory.CreateDirectory(to);
             foreach (var f in Directory.GetFiles(from))

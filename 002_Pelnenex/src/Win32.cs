@@ -5,6 +5,9 @@ namespace Pelnenex
 {
     internal static class Win32
     {
+        /// <summary>PostMessage to this window handle reaches every top-level window.</summary>
+        public static readonly IntPtr HwndBroadcast = (IntPtr)0xffff;
+
         /// <summary>
         /// Returns a message id that is the same in every process registering the same string.
         /// </summary>
