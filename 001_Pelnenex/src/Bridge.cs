@@ -28,6 +28,8 @@ sealed class Bridge : IDisposable {
     readonly List<KeyValuePair<string, string>> waiting =
         new List<KeyValuePair<string, string>>();
     bool flushing;
+    // Both are locked (waiting also guards flushing): without a window thread, the continuations
+    // of deliveries and commands resume on pool threads at the same time.
 
     string token;                // null = este computador não é conectado
 
@@ -84,7 +86,7 @@ sealed class Bridge : IDisposable {
         ServerMessage = null;
         // The queued deliveries carry the previous store's data. The token on each retry would now
         // be the new one.
-        waiting.Clear();       // a fila é da loja anterior
+        lock (waiting) waiting.Clear();       // a fila é da loja anterior
         Raise();
         // Asking the page for its state leads to a "state" reply, and that reply triggers Hello
         // with the new token.
@@ -180,9 +182,11 @@ sealed class Bridge : IDisposable {
         WaState = null;
         // The loop iterates over a copy because completing a TaskCompletionSource can run the
         // awaiting code, which may touch pending.
-        foreach (var kv in new List<KeyValuePair<string, TaskCompletionSource<string>>>(pending))
-            kv.Value.TrySetResult(Err(kv.Key, "o WhatsApp Web recarregou"));
-        pending.Clear();
+        lock (pending) {
+            foreach (var kv in new List<KeyValuePair<string, TaskCompletionSource<string>>>(pending))
+                kv.Value.TrySetResult(Err(kv.Key, "o WhatsApp Web recarregou"));
+            pending.Clear();
+        }
         Raise();
     }
 
@@ -217,9 +221,11 @@ sealed class Bridge : IDisposable {
             string id = d == null ? null : Get(d, "id") as string;
             // An id that is unknown, already timed out, or cleared by PageGone is ignored, so a
             // late result is dropped.
-            if (id != null && pending.TryGetValue(id, out var tcs)) {
-                pending.Remove(id);
-                tcs.TrySetResult(json);
+            lock (pending) {
+                if (id != null && pending.TryGetValue(id, out var tcs)) {
+                    pending.Remove(id);
+                    tcs.TrySetResult(json);
+                }
             }
         }
     }
@@ -255,9 +261,11 @@ sealed class Bridge : IDisposable {
         }
         // Status 0 means no connection was made. It, 429 and 5xx are queued for retry.
         if (r.Status != 0 && r.Status != 429 && r.Status < 500) return; // demais erros 4xx: não adianta repetir
-        while (waiting.Count >= 500) waiting.RemoveAt(0);
-        waiting.Add(item);
-        if (!flushing) Flush();
+        lock (waiting) {
+            while (waiting.Count >= 500) waiting.RemoveAt(0);
+            waiting.Add(item);
+            if (!flushing) Flush();
+        }
     }
 
     async Task Flush() {
@@ -272,15 +280,18 @@ sealed class Bridge : IDisposable {
                 wait = Math.Min(wait * 2, 30000);
                 // The queue is emptied before resending. Items that fail again are re-added by
                 // Deliver, and since flushing is still true, no second Flush starts.
-                var batch = waiting.ToArray();
-                waiting.Clear();
+                KeyValuePair<string, string>[] batch;
+                lock (waiting) { batch = waiting.ToArray(); waiting.Clear(); }
                 foreach (var item in batch) {
                     Deliver(item);
                     // A 200 ms gap spreads the resends instead of firing them all at once.
                     await Pause(200);
                 }
             }
-        } finally { flushing = false; }
+        } finally {
+            // An item queued while the loop was ending would otherwise wait for the next failure.
+            lock (waiting) { flushing = false; if (waiting.Count > 0 && !stop.IsCancellationRequested) Flush(); }
+        }
     }
 
     static string WithoutPhotos(string json) {
@@ -316,7 +327,7 @@ sealed class Bridge : IDisposable {
         var tcs = new TaskCompletionSource<string>();
         // A repeated id replaces the earlier waiter, and only the latest one receives the page's
         // reply.
-        pending[id] = tcs;
+        lock (pending) pending[id] = tcs;
         var o = new Dictionary<string, object>();
         o["type"] = "command"; o["cmd"] = cmd;
         PostToPage(Json().Serialize(o));
@@ -325,7 +336,7 @@ sealed class Bridge : IDisposable {
         var t = await Task.WhenAny(tcs.Task, Task.Delay(CommandTimeoutMs, stop.Token));
         // The task is already complete here, so .Result does not block.
         if (t == tcs.Task) return tcs.Task.Result;
-        pending.Remove(id);
+        lock (pending) pending.Remove(id);
         return Err(id, "o WhatsApp Web não respondeu a tempo");
     }
 

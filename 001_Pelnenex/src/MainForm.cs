@@ -719,9 +719,10 @@ namespace Pelnenex
         private async Task OpenPanelQuiet()
         {
             // Go is called again after the panel view exists, because the first Go ran while panel
-            // was still null and could not make it visible.
+            // was still null and could not make it visible. A view that failed to start is dropped, so
+            // it does not stay in the window, over the others, when the next try adds a new one.
             try { await EnsurePanel(); Go(view); }
-            catch (Exception x) { Log.Write("painel: " + x.GetType().Name); panelInit = null; }
+            catch (Exception x) { Log.Write("painel: " + x.GetType().Name); panelInit = null; panel.Dispose(); panel = null; }
         }
 
         private void SetAutostart(bool on)
