@@ -17,8 +17,8 @@ namespace Pelnenex.Tests
         {
             var form = Ui.Show(() => new SetupForm());
             var go = Ui.Field<FlatButton>(form, "go");
-            form.Invoke(new Action(go.PerformClick));
-            Ui.Until(() => Ui.Read(form, () => go.Text) == until, 60000, () => Ui.Read(form, () => go.Text + " / " + Ui.Field<Label>(form, "note").Text));
+            Ui.Run(go.PerformClick);
+            Ui.Until(() => Ui.Read(() => go.Text) == until, 60000, () => Ui.Read(() => go.Text + " / " + Ui.Field<Label>(form, "note").Text));
             return form;
         }
 
@@ -26,7 +26,7 @@ namespace Pelnenex.Tests
         public void InstallsThenUninstallRemovesIt()
         {
             var form = ClickInstall("Abrir agora");
-            form.Invoke(new Action(form.Close));
+            Ui.Run(form.Close);
             Assert.True(File.Exists(Path.Combine(App.InstallDir, "Pelnenex.exe")));
             Assert.True(File.Exists(Path.Combine(App.InstallDir, "web", "inicio.html")));
             Assert.True(App.Autostart);
@@ -52,9 +52,9 @@ namespace Pelnenex.Tests
                 var form = ClickInstall("Tentar de novo");
                 var note = Ui.Field<Label>(form, "note");
                 var auto = Ui.Field<CheckBox>(form, "auto");
-                Ui.Until(() => Ui.Read(form, () => note.Text).StartsWith("Não foi possível gravar os arquivos:"), 10000, () => Ui.Read(form, () => note.Text));
-                Assert.True(Ui.Read(form, () => auto.Enabled));
-                form.Invoke(new Action(form.Close));
+                Ui.Until(() => Ui.Read(() => note.Text).StartsWith("Não foi possível gravar os arquivos:"), 10000, () => Ui.Read(() => note.Text));
+                Assert.True(Ui.Read(() => auto.Enabled));
+                Ui.Run(form.Close);
             }
             finally { File.Delete(App.InstallDir); }
         }

@@ -40,9 +40,9 @@ namespace Pelnenex.Tests
             return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         }
 
-        public static T Read<T>(Control c, Func<T> f) { return (T)c.Invoke(f); }
-
-        public static T Read<T>(Func<T> f) { return Read(Pump, f); }
+        /// <summary>Reads on the UI thread through the pump: under Mono a form's own Invoke can wait there
+        /// for a later event.</summary>
+        public static T Read<T>(Func<T> f) { return (T)Pump.Invoke(f); }
 
         public static void Until(Func<bool> ok, int ms = 60000, Func<string> why = null)
         {

@@ -102,8 +102,10 @@ namespace Pelnenex
             var o = new Options { Autostart = auto.Checked, Desktop = desktop.Checked };
             System.Exception err = null;
             // Progress arrives on the worker thread, so each message is marshalled to the UI
-            // thread with BeginInvoke before touching the label.
-            try { await Task.Run(delegate { Installer.Install(o, delegate(string s) { BeginInvoke(new System.Action(() => { note.ForeColor = Theme.Text; note.Text = s + "…"; })); }); }); }
+            // thread with BeginInvoke before touching the label. One that lands after the install
+            // has ended (Mono does not keep it in order with the await) is dropped, so that it
+            // does not replace the result.
+            try { await Task.Run(delegate { Installer.Install(o, delegate(string s) { BeginInvoke(new System.Action(() => { if (!busy) return; note.ForeColor = Theme.Text; note.Text = s + "…"; })); }); }); }
             catch (System.Exception ex) { err = ex; }
             busy = false;
             cancel.Enabled = true;
