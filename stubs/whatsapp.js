@@ -1,5 +1,5 @@
 // Stand-in for WhatsApp Web (https://web.whatsapp.com) and its picture host (pps.whatsapp.net).
-// Its page defines window.WPP with the WA-JS members that 001_Pelnenex/web/wa-page.js calls, so that
+// Its page defines window.WPP with the WA-JS members that web/wa-page.js calls, so that
 // the real wppconnect-wa.js cannot replace it, working against this script's state.
 // Usage: node stubs/whatsapp.js HTTPS_PORT CONTROL_PORT; Chromium: --ignore-certificate-errors
 // --host-resolver-rules="MAP web.whatsapp.com 127.0.0.1:HTTPS_PORT, MAP pps.whatsapp.net 127.0.0.1:HTTPS_PORT"
