@@ -39,8 +39,8 @@ namespace Pelnenex
             go = new FlatButton { Text = "Instalar", Primary = true, Font = new Font("Segoe UI Semibold", 10f) };
             cancel = new FlatButton { Text = "Cancelar", Font = new Font("Segoe UI Semibold", 10f) };
             // Go is awaited inside the handler so its exceptions stay on the UI thread.
-            go.Click += new System.EventHandler(async (s, e) => await Go());
-            cancel.Click += new System.EventHandler((s, e) => Close());
+            go.Click += async (s, e) => await Go();
+            cancel.Click += (s, e) => Close();
 
             Controls.AddRange(new Control[] { logo, title, text, auto, desktop, note, cancel, go });
             auto.TabIndex = 0; desktop.TabIndex = 1; go.TabIndex = 2; cancel.TabIndex = 3;
@@ -55,11 +55,11 @@ namespace Pelnenex
         /// <summary>
         /// Scales a layout value from 96 DPI to the current one, e.g. 132 at 144 DPI becomes 198.
         /// </summary>
-        int S(int v) { return (int)System.Math.Round(v * DeviceDpi / 96.0); }
+        int S(int v) { return (int)Math.Round(v * DeviceDpi / 96.0); }
 
         void Place()
         {
-            ClientSize = new System.Drawing.Size(S(520), S(392));
+            ClientSize = new Size(S(520), S(392));
             int px = S(32), w = ClientSize.Width - S(64);
             logo.SetBounds(px, S(26), S(154), S(56));
             title.SetBounds(px - S(3), S(98), w, S(36));
@@ -72,7 +72,7 @@ namespace Pelnenex
             cancel.SetBounds(go.Left - S(12) - S(112), S(326), S(112), S(42));
         }
 
-        protected override void OnHandleCreated(System.EventArgs e)
+        protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
             Theme.DarkTitle(this);
@@ -100,13 +100,13 @@ namespace Pelnenex
             go.Enabled = cancel.Enabled = auto.Enabled = desktop.Enabled = false;
             go.Text = "Instalando…";
             var o = new Options { Autostart = auto.Checked, Desktop = desktop.Checked };
-            System.Exception err = null;
+            Exception err = null;
             // Progress arrives on the worker thread, so each message is marshalled to the UI
             // thread with BeginInvoke before touching the label. One that lands after the install
             // has ended (Mono does not keep it in order with the await) is dropped, so that it
             // does not replace the result.
-            try { await Task.Run(delegate { Installer.Install(o, delegate(string s) { BeginInvoke(new System.Action(() => { if (!busy) return; note.ForeColor = Theme.Text; note.Text = s + "…"; })); }); }); }
-            catch (System.Exception ex) { err = ex; }
+            try { await Task.Run(delegate { Installer.Install(o, delegate(string s) { BeginInvoke(new Action(() => { if (!busy) return; note.ForeColor = Theme.Text; note.Text = s + "…"; })); }); }); }
+            catch (Exception ex) { err = ex; }
             busy = false;
             cancel.Enabled = true;
             if (err != null)
