@@ -73,7 +73,7 @@ sealed class Bridge : IDisposable {
         }) {
             Timeout = Timeout.InfiniteTimeSpan // cada chamada tem o seu próprio tempo
         };
-        http.DefaultRequestHeaders.UserAgent.ParseAdd("PelnenexDesktop/1.0.0");
+        http.DefaultRequestHeaders.UserAgent.ParseAdd("PelnenexDesktop/" + App.Version);
     }
 
     public void SetToken(string t) {
@@ -146,7 +146,7 @@ sealed class Bridge : IDisposable {
                         // callers treat it like a server fault and may retry.
                         int status = res.IsSuccessStatusCode ? (int)HttpStatusCode.BadGateway : (int)res.StatusCode;
                         Fail(msg ?? ("O servidor respondeu " + (int)res.StatusCode),
-                             status, status == 401 || status >= 500 ? true : false);
+                             status, status == 401 || status >= 500);
                         return new ApiResult { Status = status, Error = LastError };
                     }
 
@@ -232,7 +232,7 @@ sealed class Bridge : IDisposable {
 
     async Task Hello() {
         var info = new Dictionary<string, object> {
-            { "waState", WaState }, { "number", Number }, { "version", "1.0.0 Windows" }
+            { "waState", WaState }, { "number", Number }, { "version", App.Version + " Windows" }
         };
         var r = await Api(HttpMethod.Post, "/bridge/hello", Json().Serialize(info), 20000);
         if (!r.Ok) return;
