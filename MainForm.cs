@@ -256,8 +256,7 @@ namespace Pelnenex
                         "--disable-backgrounding-occluded-windows"
                 };
                 // O perfil do WebView2 fica na pasta de dados do usuário.
-                string gpu = Path.Combine(App.DataDir, "WebView");
-                env = await CoreWebView2Environment.CreateAsync(null, gpu, opt);
+                env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(App.DataDir, "WebView"), opt);
                 wa = NewView();
                 home = NewView();
                 // WhatsApp and Início start in parallel. The panel is left for the first time
